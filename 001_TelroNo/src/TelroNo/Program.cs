@@ -1,12 +1,85 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Globalization;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 
 namespace TelroNo
 {
+    /// <summary>
+    /// TelroNo.exe: the shell-job role when args[0] names it, otherwise the broker service for the
+    /// one user whose SID the service's command line gives.
+    /// </summary>
+    static class Program
+    {
+        internal static int Main(string[] args)
+        {
+            if (args.Length > 0 && args[0] == ShellJob.Role) return ShellJob.Run(args);
+            ServiceBase.Run(new Broker(args.Length > 0 ? args[0] : ""));
+            return 0;
+        }
+
+        /// <summary>
+        /// One UTC-stamped line in %ProgramData%\BelsaVo\logs\broker.log, deleted and started
+        /// afresh past 1 MB. Never throws.
+        /// </summary>
+        internal static void Log(string line)
+        {
+            try
+            {
+                string logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelsaVo", "logs");
+                Directory.CreateDirectory(logs);
+                string file = Path.Combine(logs, "broker.log");
+                FileInfo info = new FileInfo(file);
+                if (info.Exists && info.Length > 1024 * 1024) File.Delete(file);
+                File.AppendAllText(file, DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)
+                    + " " + line + "\n", new UTF8Encoding(false));
+            }
+            catch (Exception) { }
+        }
+    }
+
+    /// <summary>
+    /// The broker: supervises the wake helpers while the service runs, and looks again at once
+    /// when someone signs in, connects to the console or unlocks it.
+    /// </summary>
+    sealed class Broker : ServiceBase
+    {
+        readonly string userSid;
+        WakerSupervisor supervisor;
+
+        internal Broker(string userSid)
+        {
+            this.userSid = userSid;
+            ServiceName = "TelroNo";
+            CanHandleSessionChangeEvent = true;
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            Program.Log("broker started for " + userSid);
+            supervisor = new WakerSupervisor(userSid);
+            supervisor.Start();
+        }
+
+        protected override void OnStop()
+        {
+            if (supervisor != null) supervisor.Stop();
+            Program.Log("broker stopped");
+        }
+
+        protected override void OnSessionChange(SessionChangeDescription change)
+        {
+            if (supervisor != null && (change.Reason == SessionChangeReason.SessionLogon
+                || change.Reason == SessionChangeReason.ConsoleConnect
+                || change.Reason == SessionChangeReason.SessionUnlock))
+                supervisor.Poke();
+        }
+    }
+
     /// <summary>
     /// Runs args[1..] inside a job object and returns the child's exit code. The end of standard
     /// input kills the whole job.
