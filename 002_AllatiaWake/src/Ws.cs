@@ -92,7 +92,7 @@ namespace AllatiaWake {
     /// <summary>An HTTP head up to its blank line, without it.</summary>
     public static string ReadHead(Stream stream) {
       var head = new StringBuilder();
-      while (!head.ToString().EndsWith("\r\n\r\n")) {
+      while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n") {
         int b = stream.ReadByte();
         if (b < 0) throw new IOException("The connection closed during the handshake.");
         if (head.Length >= MaxHead) throw new IOException("The handshake is too long.");

@@ -42,10 +42,7 @@ namespace WorkforceHelper
             bool attached = theirs != 0 && theirs != mine && Native.AttachThreadInput(mine, theirs, true);
             try { Native.SetForegroundWindow(hwnd); }
             finally { if (attached) Native.AttachThreadInput(mine, theirs, false); }
-            IntPtr foreground = Native.GetForegroundWindow();
-            if (foreground != hwnd)
-                throw new HelperException("conflict", "Windows kept another window in front. Try again or click the window.");
-            return Describe(hwnd, foreground, null);
+            return Describe(hwnd, Native.GetForegroundWindow(), null);
         }
 
         /// <summary>
