@@ -34,6 +34,7 @@ namespace Tests
         [InlineData("[1 2]")]
         [InlineData("01")]
         [InlineData("1.")]
+        [InlineData("1e999")]
         [InlineData("\"open")]
         [InlineData("\"tab\there\"")]
         [InlineData("\"\\x\"")]

@@ -92,14 +92,14 @@ namespace WorkforceHelper
             int start = i;
             if (i < s.Length && s[i] == '-') i++;
             int digits = i;
-            while (i < s.Length && char.IsDigit(s[i])) i++;
+            while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
             // A leading zero stands alone: "01" is not a number.
             if (i == digits || (s[digits] == '0' && i - digits > 1)) throw Bad(start);
             if (i < s.Length && s[i] == '.')
             {
                 i++;
                 int fraction = i;
-                while (i < s.Length && char.IsDigit(s[i])) i++;
+                while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
                 if (i == fraction) throw Bad(start);
             }
             if (i < s.Length && (s[i] == 'e' || s[i] == 'E'))
@@ -107,10 +107,15 @@ namespace WorkforceHelper
                 i++;
                 if (i < s.Length && (s[i] == '+' || s[i] == '-')) i++;
                 int exponent = i;
-                while (i < s.Length && char.IsDigit(s[i])) i++;
+                while (i < s.Length && s[i] >= '0' && s[i] <= '9') i++;
                 if (i == exponent) throw Bad(start);
             }
-            return double.Parse(s.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture);
+            double value;
+            // A number past the range of a double is malformed too.
+            if (!double.TryParse(s.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                || double.IsInfinity(value))
+                throw Bad(start);
+            return value;
         }
 
         static string Text(string s, ref int i)
