@@ -49,10 +49,7 @@ namespace WorkforceHelper
         /// <summary>Refuses the window under a point, as <see cref="App"/> does.</summary>
         public static void Window(int x, int y)
         {
-            Native.POINT pt;
-            pt.X = x;
-            pt.Y = y;
-            App(Native.PidOf(Native.GetAncestor(Native.WindowFromPoint(pt), 2u)));
+            App(Native.PidOf(Native.RootAt(x, y)));
         }
 
         /// <summary>AppWindowException for one of the host's processes or an app outside Apps.</summary>

@@ -85,10 +85,7 @@ namespace WorkforceHelper
             var r = new Dictionary<string, object>();
             r["x"] = x;
             r["y"] = y;
-            Native.POINT pt;
-            pt.X = x;
-            pt.Y = y;
-            IntPtr root = Native.GetAncestor(Native.WindowFromPoint(pt), 2u);
+            IntPtr root = Native.RootAt(x, y);
             if (root != IntPtr.Zero) r["window"] = Windows.Describe(root, Native.GetForegroundWindow(), null);
             return r;
         }

@@ -121,6 +121,15 @@ namespace WorkforceHelper
         [DllImport("user32.dll")] public static extern bool SetProcessDPIAware();
         [DllImport("shcore.dll")] public static extern int GetDpiForMonitor(IntPtr monitor, int kind, out uint dpiX, out uint dpiY);
 
+        /// <summary>The top-level window (GA_ROOT) under a screen point.</summary>
+        public static IntPtr RootAt(int x, int y)
+        {
+            POINT pt;
+            pt.X = x;
+            pt.Y = y;
+            return GetAncestor(WindowFromPoint(pt), 2u);
+        }
+
         /// <summary>The pid that owns a window; 0 when the window is gone.</summary>
         public static int PidOf(IntPtr hwnd)
         {
