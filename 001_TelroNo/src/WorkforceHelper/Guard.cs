@@ -55,14 +55,16 @@ namespace WorkforceHelper
         /// <summary>AppWindowException for one of the host's processes or an app outside Apps.</summary>
         public static void App(int pid)
         {
+            bool own = AppPids.ContainsKey(pid);
+            // The process name is looked up only when a rule needs it.
+            if (!own && Apps == null) return;
             string name = Windows.AppName(pid);
+            if (!own && Apps.Contains(name.ToLowerInvariant())) return;
             var app = new Dictionary<string, object>();
             app["pid"] = pid;
             app["name"] = name;
-            if (AppPids.ContainsKey(pid))
-                throw new AppWindowException("This window belongs to the assistant itself and is not touched.", app);
-            if (Apps != null && !Apps.Contains(name.ToLowerInvariant()))
-                throw new AppWindowException("The app " + name + " is not one that was allowed.", app);
+            throw new AppWindowException(own ? "This window belongs to the assistant itself and is not touched."
+                : "The app " + name + " is not one that was allowed.", app);
         }
     }
 }

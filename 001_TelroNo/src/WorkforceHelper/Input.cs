@@ -68,7 +68,6 @@ namespace WorkforceHelper
         {
             if (button != "left" && button != "right" && button != "middle")
                 throw new HelperException("bad_request", "button must be left, right or middle.");
-            Guard.Still(generation);
             Guard.Window(x, y);
             MoveTo(x, y);
             for (int i = 0; i < count; i++)
