@@ -52,6 +52,12 @@ namespace WorkforceHelper
             App(Native.PidOf(Native.RootAt(x, y)));
         }
 
+        /// <summary>Refuses the foreground window, where keys go, as <see cref="App"/> does.</summary>
+        public static void Foreground()
+        {
+            App(Native.PidOf(Native.GetForegroundWindow()));
+        }
+
         /// <summary>AppWindowException for one of the host's processes or an app outside Apps.</summary>
         public static void App(int pid)
         {

@@ -111,8 +111,7 @@ namespace WorkforceHelper
         /// <summary>The text as Unicode key events; a line break is the Enter key.</summary>
         public static void Type(string text, long generation)
         {
-            // Keys go to the foreground window, so its app must pass the guard as a click's does.
-            Guard.App(Native.PidOf(Native.GetForegroundWindow()));
+            Guard.Foreground();
             foreach (char c in text)
             {
                 if (c == '\r') continue;
@@ -143,7 +142,7 @@ namespace WorkforceHelper
                     throw new HelperException("bad_request", "Each key code must be a number from 1 to 254.");
                 codes.Add((ushort)code);
             }
-            Guard.App(Native.PidOf(Native.GetForegroundWindow()));
+            Guard.Foreground();
             for (int r = 0; r < repeat; r++)
             {
                 int pressed = 0;
