@@ -102,12 +102,12 @@ namespace TelroNo
                 if (list == null || list.Count > MaxArgs) { reason = "bad_args"; return null; }
                 foreach (object item in list)
                 {
-                    string text2 = item as string;
+                    string arg = item as string;
                     // Every item must be a string; a number or nested object in the list fails the
                     // whole registration.
-                    if (text2 == null || text2.Length > MaxArgLength || text2.IndexOf('\0') >= 0)
+                    if (arg == null || arg.Length > MaxArgLength || arg.IndexOf('\0') >= 0)
                     { reason = "bad_args"; return null; }
-                    args.Add(text2);
+                    args.Add(arg);
                 }
             }
             // A null probe counts as "exe missing" rather than skipping the check.

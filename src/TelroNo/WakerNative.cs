@@ -233,8 +233,7 @@ namespace TelroNo
         public static long ExitCodeOf(IntPtr process)
         {
             uint code;
-            // -1 is the same value as WakerBackoff.UnknownExit.
-            if (process == IntPtr.Zero || !GetExitCodeProcess(process, out code) || code == STILL_ACTIVE) return -1;
+            if (process == IntPtr.Zero || !GetExitCodeProcess(process, out code) || code == STILL_ACTIVE) return WakerBackoff.UnknownExit;
             return code;
         }
 

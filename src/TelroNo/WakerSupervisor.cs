@@ -21,7 +21,7 @@ namespace TelroNo
         bool stopped;
         readonly object gate = new object();
         readonly Dictionary<string, WakerBackoff> backoffs = new Dictionary<string, WakerBackoff>();
-        // Only the last note per registration is kept, so a wheel that is busy
+        // Only the last note per registration is kept, so a waker that is busy
         // for a minute says it is busy once and then stays quiet.
         readonly Dictionary<string, string> notes = new Dictionary<string, string>();
         readonly Dictionary<string, IntPtr> handles = new Dictionary<string, IntPtr>();
@@ -94,9 +94,7 @@ namespace TelroNo
         void TickLocked()
         {
             uint session = WakerNative.WTSGetActiveConsoleSessionId();
-            // WTSGetActiveConsoleSessionId returns 0xFFFFFFFF when no session is attached to the
-            // console.
-            if (session == uint.MaxValue)
+            if (session == WakerNative.NoSession)
             {
                 Note("", "no console session", false);
                 return;
@@ -121,9 +119,9 @@ namespace TelroNo
                     return;
                 }
 
-                string account;
-                primary = WakerNative.PrimaryCopy(user, out account);
-                Note("", "console user " + (account.Length > 0 ? account + " token" : "signed in"), false);
+                string tokenNote;
+                primary = WakerNative.PrimaryCopy(user, out tokenNote);
+                Note("", "console user " + (tokenNote.Length > 0 ? tokenNote + " token" : "signed in"), false);
 
                 List<Entry> entries = ReadAsUser(primary);
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -158,8 +156,8 @@ namespace TelroNo
                     // Without a stored handle, processHandle stays IntPtr.Zero.
                     handles.TryGetValue(entry.FileName, out processHandle);
                     bool isOurPid = facts.IsHelper(backoff.HelperPid);
-                    // While our helper is still running, -1 is passed in place of an exit code.
-                    backoff.Observe(now, isOurPid, isOurPid ? -1L : WakerNative.ExitCodeOf(processHandle));
+                    // While our helper is still running, UnknownExit is passed in place of an exit code.
+                    backoff.Observe(now, isOurPid, isOurPid ? WakerBackoff.UnknownExit : WakerNative.ExitCodeOf(processHandle));
                     // Once the exit has been judged, the handle is no longer needed.
                     if (backoff.Judged) Release(entry.FileName);
                     facts.OwnHelperPid = backoff.HelperPid;
@@ -191,20 +189,20 @@ namespace TelroNo
                             : WakerCommandLine.Build(registration.Exe, registration.Script,
                                 registration.WakeFile, registration.Args);
                         string environment = WakerEnvironment.Build(WakerNative.UserEnvironment(primary), !useNative);
-                        int helper = WakerNative.Start(primary, application, commandLine,
+                        int helperPid = WakerNative.Start(primary, application, commandLine,
                             Path.GetDirectoryName(registration.Exe), "winsta0\\default", environment,
                             out processHandle);
                         // Any handle from an earlier start is closed first, so each registration
                         // holds at most one.
                         Release(entry.FileName);
                         handles[entry.FileName] = processHandle;
-                        backoff.Started(now, helper, useNative);
+                        backoff.Started(now, helperPid, useNative);
                         // Writing the note directly instead of through Note resets the dedup. The
                         // next refusal reason is then logged even if it matches the one before
                         // this start.
                         notes[entry.FileName] = "started";
                         Program.Log("waker " + entry.FileName + " started " + (useNative ? "native" : "node")
-                            + " helper " + helper + " in session " + session);
+                            + " helper " + helperPid + " in session " + session);
                     }
                     catch (Exception e)
                     {
@@ -231,10 +229,10 @@ namespace TelroNo
 
         void Release(string key)
         {
-            IntPtr h;
-            if (!handles.TryGetValue(key, out h)) return;
+            IntPtr handle;
+            if (!handles.TryGetValue(key, out handle)) return;
             handles.Remove(key);
-            WakerNative.Close(h);
+            WakerNative.Close(handle);
         }
 
         void Forget(HashSet<string> seen)
@@ -274,7 +272,7 @@ namespace TelroNo
                     {
                         long size = new FileInfo(path).Length;
                         // Content over 64 KiB is not read. Parse gets null together with the size.
-                        string content = size > 65536 ? null : File.ReadAllText(path);
+                        string content = size > WakerRegistration.MaxBytes ? null : File.ReadAllText(path);
                         entry.Registration = WakerRegistration.Parse(
                             entry.FileName, content, size, File.Exists, out entry.Invalid);
                     }
@@ -305,7 +303,7 @@ namespace TelroNo
             {
                 FileInfo info = new FileInfo(file);
                 // Returns null for a missing file, one over 64 KiB, or any read error.
-                if (!info.Exists || info.Length > 65536) return null;
+                if (!info.Exists || info.Length > WakerRegistration.MaxBytes) return null;
                 return File.ReadAllText(file);
             }
             catch (Exception) { return null; }
