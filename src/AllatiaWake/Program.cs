@@ -93,7 +93,7 @@ namespace AllatiaWake {
       } catch (Exception) { }
     }
 
-    // C3 filters ELECTRON_RUN_AS_NODE before the app spawns its Node core. On Windows the
+    // ELECTRON_RUN_AS_NODE is filtered before the app spawns its Node core. On Windows the
     // managed helper's own environment carries COMPlus_gcConcurrent=0 / COMPlus_GCgen0size,
     // so we hand the child an environment without them.
     static void StartApp(List<string> extra) {
@@ -169,7 +169,7 @@ namespace AllatiaWake {
       if (!created || Life.OtherHelper(MarkPid(), Process.GetCurrentProcess().Id, HelperAlive)) return 0;
 
       markFile = Path.Combine(dir, "sleeper.json");
-      // C8 signals the helper by replacing sleeper.json; mirror it with temp + rename.
+      // The app signals the helper by replacing sleeper.json; mirror it with temp + rename.
       try {
         // The pid in the temp name keeps two helpers from writing the same temp file.
         string tmp = markFile + "." + Process.GetCurrentProcess().Id + ".tmp";
@@ -206,17 +206,16 @@ namespace AllatiaWake {
       if (target == null) return;
       Log("scheduled work starts the app at " + new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(target.Value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
       var captured = target.Value;
-      TimerCallback cb = null;
-      cb = (state) => {
+      TimerCallback cb = (state) => {
         if (ended) return;
         // A callback that fires before the target re-arms for the time that remains.
-        if (NowMs() < captured) { dueTimer.Change(Life.DueDelay(captured, NowMs()), -1); return; }
+        if (NowMs() < captured) { dueTimer.Change(Life.DueDelay(captured, NowMs()), Timeout.Infinite); return; }
         if (!Running()) { Log("scheduled work is due: starting the app"); StartApp(new List<string> { "--background" }); }
         // The helper retires one second later even when the app was already running.
         Thread.Sleep(1000);
         End();
       };
-      dueTimer = new Timer(cb, null, Life.DueDelay(captured, NowMs()), -1);
+      dueTimer = new Timer(cb, null, Life.DueDelay(captured, NowMs()), Timeout.Infinite);
     }
 
     static int TimingSwitch(string name, int fallback) {
@@ -248,12 +247,12 @@ namespace AllatiaWake {
           while (!ended) {
             string text = ws.ReadText();
             if (text == null) continue;
-            bool wake2;
-            string reply = core.OnFrame(text, out wake2);
+            bool woken;
+            string reply = core.OnFrame(text, out woken);
             // Backoff restarts from 1s only after a session reaches Ready.
             if (core.Ready) attempt = 0;
             if (reply != null) ws.SendText(reply);
-            if (wake2) {
+            if (woken) {
               StartApp(new List<string>());
               Thread.Sleep(500);
               // 1000 is a normal WebSocket close, sent after a short pause once the app launch is

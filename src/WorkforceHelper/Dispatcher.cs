@@ -60,11 +60,11 @@ namespace WorkforceHelper
             e["ok"] = false;
             // A null code becomes "internal" and a null message gets a generic text, so the reply
             // always carries both.
-            var ex = Error(code ?? "internal", message ?? "The computer-use helper failed.");
+            var error = Error(code ?? "internal", message ?? "The computer-use helper failed.");
             // The app is attached only when the caller passes one, so ordinary failures omit the
             // key.
-            if (app != null) ex["app"] = app;
-            e["error"] = ex;
+            if (app != null) error["app"] = app;
+            e["error"] = error;
             return Json.Write(e);
         }
 

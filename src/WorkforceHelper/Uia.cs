@@ -370,22 +370,22 @@ namespace WorkforceHelper {
       object value;
       if (el.TryGetCurrentPattern(pattern, out value)) return value;
       List<string> supported = new List<string>();
-      List<string> byPixels = new List<string>();
+      List<string> actions = new List<string>();
       foreach (AutomationPattern p in el.GetSupportedPatterns()) {
         // For example, "InvokePatternIdentifiers.Pattern" becomes "Invoke", which is a key of
         // PatternActions.
         string name = p.ProgrammaticName.Replace("PatternIdentifiers.Pattern", "");
         supported.Add(name);
         string verb;
-        if (PatternActions.TryGetValue(name, out verb) && !byPixels.Contains(verb))
-          byPixels.Add(verb);
+        if (PatternActions.TryGetValue(name, out verb) && !actions.Contains(verb))
+          actions.Add(verb);
       }
       // click is offered even when the control supports no pattern.
-      if (Clickable(el)) byPixels.Add("click");
+      if (Clickable(el)) actions.Add("click");
       throw new HelperException("bad_request",
         "The element does not support " + label + " (supports: " +
         (supported.Count > 0 ? string.Join(", ", supported.ToArray()) : "nothing") + ")." +
-        (byPixels.Count > 0 ? " I reach it with computer.act " + string.Join(", ", byPixels.ToArray()) + "." : ""));
+        (actions.Count > 0 ? " I reach it with computer.act " + string.Join(", ", actions.ToArray()) + "." : ""));
     }
 
     private static readonly Dictionary<string, string> PatternActions = new Dictionary<string, string>() {
