@@ -38,7 +38,8 @@ namespace WorkforceHelper
             return found;
         }
 
-        static List<object> Box(Native.RECT r)
+        /// <summary>[x, y, width, height] of a Win32 rectangle.</summary>
+        internal static List<object> Box(Native.RECT r)
         {
             return new List<object> { r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top };
         }

@@ -68,7 +68,7 @@ namespace WorkforceHelper
             r["app"] = name;
             Native.RECT rect;
             if (Native.GetWindowRect(hwnd, out rect))
-                r["rect"] = new List<object> { rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top };
+                r["rect"] = Screens.Box(rect);
             r["foreground"] = hwnd == foreground;
             if (Native.IsIconic(hwnd)) r["minimized"] = true;
             return r;
